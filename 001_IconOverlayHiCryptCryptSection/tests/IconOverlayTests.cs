@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using IconOverlays;
+using IconOverlayHiCryptCryptSection;
+using Microsoft.Win32;
+using Xunit;
+
+namespace IconOverlayHiCryptCryptSection.Tests {
+    public class IconOverlayTests {
+        private const string KEY_PATH =
+            "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\ShellIconOverlayIdentifiers\\";
+
+        public static TheoryData<Type, string> Handlers => new TheoryData<Type, string> {
+            { typeof(AIconOverlayHiCryptCryptSection), "SecureIcon.ico" },
+            { typeof(AIconOverlayHiCryptCryptSectionBroken), "BrokenIcon.ico" },
+            { typeof(AIconOverlayHiCryptCryptSectionIdle), "IdleIcon.ico" },
+        };
+
+        private static IShellIconOverlayIdentifier Create(Type t) {
+            return (IShellIconOverlayIdentifier)Activator.CreateInstance(t);
+        }
+
+        [Theory]
+        [MemberData(nameof(Handlers))]
+        public void IsMemberOf_LeavesPathsOffANetworkDriveUnmarked(Type t, string icon) {
+            IShellIconOverlayIdentifier handler = Create(t);
+
+            Assert.Equal(1, handler.IsMemberOf(Path.GetTempPath(), 0));
+            Assert.Equal(1, handler.IsMemberOf(string.Empty, 0));
+        }
+
+        [Theory]
+        [MemberData(nameof(Handlers))]
+        public void GetOverlayInfo_GivesTheIconBesideTheAssembly(Type t, string icon) {
+            IShellIconOverlayIdentifier handler = Create(t);
+            string folder = Path.GetDirectoryName(typeof(IconOverlayTests).Assembly.Location);
+            string expected = Path.Combine(folder.ToLowerInvariant(), icon);
+            // The size is compared with the path's UTF-16 bytes and terminator, which must stay below it.
+            int size = expected.Length * 2 + 2;
+            IntPtr buffer = Marshal.AllocHGlobal(size + 1);
+            try {
+                for (int i = 0; i <= size; i++) {
+                    Marshal.WriteByte(buffer, i, 0xAA);
+                }
+
+                Assert.Equal(0, handler.GetOverlayInfo(buffer, size + 1, out int index, out uint flags));
+                Assert.Equal(expected, Marshal.PtrToStringUni(buffer));
+                Assert.Equal(0, Marshal.ReadInt16(buffer, expected.Length * 2));
+                Assert.Equal(0, index);
+                Assert.Equal((uint)(IconOverlayBase.HFLAGS.ISIOI_ICONFILE | IconOverlayBase.HFLAGS.ISIOI_ICONINDEX), flags);
+                Assert.True(File.Exists(Path.Combine(folder, icon)));
+
+                // A buffer that is not larger than the path and its terminator stays as it was.
+                Marshal.WriteByte(buffer, 0, 0xAA);
+                Assert.Equal(0, handler.GetOverlayInfo(buffer, size, out index, out flags));
+                Assert.Equal(0xAA, Marshal.ReadByte(buffer, 0));
+
+                Assert.Equal(0, handler.GetPriority(out int priority));
+                Assert.Equal(0, priority);
+            } finally {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+
+        [Theory]
+        [MemberData(nameof(Handlers))]
+        public void RegisterWritesTheClassGuidAndUnregisterRemovesIt(Type t, string icon) {
+            try {
+                IconOverlayBase.Register(t);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(KEY_PATH + t.Name)) {
+                    Assert.Equal("{" + t.GUID.ToString().ToUpperInvariant() + "}", key.GetValue(string.Empty));
+                }
+            } finally {
+                IconOverlayBase.Unregister(t);
+            }
+
+            Assert.Null(Registry.LocalMachine.OpenSubKey(KEY_PATH + t.Name));
+            Assert.Throws<ArgumentException>(() => IconOverlayBase.Unregister(t));
+        }
+    }
+}
