@@ -140,7 +140,7 @@ namespace Obradex.Common.Items
 
         public Item Clone()
         {
-            return null;
+            return Copy(this);
         }
 
         /// <summary>
