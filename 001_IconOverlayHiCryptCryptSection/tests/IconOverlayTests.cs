@@ -11,10 +11,10 @@ namespace IconOverlayHiCryptCryptSection.Tests {
         private const string KEY_PATH =
             "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\ShellIconOverlayIdentifiers\\";
 
-        public static TheoryData<Type, string> Handlers => new TheoryData<Type, string> {
-            { typeof(AIconOverlayHiCryptCryptSection), "SecureIcon.ico" },
-            { typeof(AIconOverlayHiCryptCryptSectionBroken), "BrokenIcon.ico" },
-            { typeof(AIconOverlayHiCryptCryptSectionIdle), "IdleIcon.ico" },
+        public static TheoryData<Type> Handlers => new TheoryData<Type> {
+            typeof(AIconOverlayHiCryptCryptSection),
+            typeof(AIconOverlayHiCryptCryptSectionBroken),
+            typeof(AIconOverlayHiCryptCryptSectionIdle),
         };
 
         private static IShellIconOverlayIdentifier Create(Type t) {
@@ -23,7 +23,7 @@ namespace IconOverlayHiCryptCryptSection.Tests {
 
         [Theory]
         [MemberData(nameof(Handlers))]
-        public void IsMemberOf_LeavesPathsOffANetworkDriveUnmarked(Type t, string icon) {
+        public void IsMemberOfLeavesPathsOffANetworkDriveUnmarked(Type t) {
             IShellIconOverlayIdentifier handler = Create(t);
 
             Assert.Equal(1, handler.IsMemberOf(Path.GetTempPath(), 0));
@@ -31,8 +31,10 @@ namespace IconOverlayHiCryptCryptSection.Tests {
         }
 
         [Theory]
-        [MemberData(nameof(Handlers))]
-        public void GetOverlayInfo_GivesTheIconBesideTheAssembly(Type t, string icon) {
+        [InlineData(typeof(AIconOverlayHiCryptCryptSection), "SecureIcon.ico")]
+        [InlineData(typeof(AIconOverlayHiCryptCryptSectionBroken), "BrokenIcon.ico")]
+        [InlineData(typeof(AIconOverlayHiCryptCryptSectionIdle), "IdleIcon.ico")]
+        public void GetOverlayInfoGivesTheIconBesideTheAssembly(Type t, string icon) {
             IShellIconOverlayIdentifier handler = Create(t);
             string folder = Path.GetDirectoryName(typeof(IconOverlayTests).Assembly.Location);
             string expected = Path.Combine(folder.ToLowerInvariant(), icon);
@@ -65,7 +67,7 @@ namespace IconOverlayHiCryptCryptSection.Tests {
 
         [Theory]
         [MemberData(nameof(Handlers))]
-        public void RegisterWritesTheClassGuidAndUnregisterRemovesIt(Type t, string icon) {
+        public void RegisterWritesTheClassGuidAndUnregisterRemovesIt(Type t) {
             try {
                 IconOverlayBase.Register(t);
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(KEY_PATH + t.Name)) {
