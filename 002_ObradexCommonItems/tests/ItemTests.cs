@@ -49,15 +49,10 @@ namespace Obradex.Common.Items.Tests
             });
         }
 
-        private static byte[] Frame(ItemVector vector)
-        {
-            return Item.ToByteStream(vector);
-        }
-
         [Fact]
         public void VectorComesBackFromItsFramedStream()
         {
-            byte[] stream = Frame(Sample());
+            byte[] stream = Item.ToByteStream(Sample());
 
             ItemVector root = Item.FromByteStream<ItemVector>(stream, stream.Length);
 
@@ -75,13 +70,13 @@ namespace Obradex.Common.Items.Tests
             Assert.Equal("", ((ItemStringA)inner[1]).Value);
             Assert.All(root, item => Assert.Same(root, item.Parent));
             Assert.All(inner, item => Assert.Same(inner, item.Parent));
-            Assert.Equal(stream, Frame(root));
+            Assert.Equal(stream, Item.ToByteStream(root));
         }
 
         [Fact]
         public void ReaderRejectsABrokenFrame()
         {
-            byte[] stream = Frame(Sample());
+            byte[] stream = Item.ToByteStream(Sample());
             byte[] copy;
 
             copy = (byte[])stream.Clone();
@@ -119,7 +114,7 @@ namespace Obradex.Common.Items.Tests
             {
                 new ItemUlong("first", 1), new NoneItem("nothing"), new ItemBoolean("last", true),
             });
-            byte[] stream = Frame(withNone);
+            byte[] stream = Item.ToByteStream(withNone);
 
             ItemVector read = Item.FromByteStream<ItemVector>(stream, stream.Length);
 
@@ -147,8 +142,8 @@ namespace Obradex.Common.Items.Tests
 
             Assert.NotSame(original, copy);
             Assert.NotSame(original, clone);
-            Assert.Equal(Frame(original), Frame(copy));
-            Assert.Equal(Frame(original), Item.ToByteStream(clone));
+            Assert.Equal(Item.ToByteStream(original), Item.ToByteStream(copy));
+            Assert.Equal(Item.ToByteStream(original), Item.ToByteStream(clone));
             ((ItemUlong)copy["u"]).Value = 7;
             Assert.Equal(4000000000u, ((ItemUlong)original["u"]).Value);
         }
