@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading;
 using IconOverlays;
 using IconOverlayHiCryptCryptSection;
 using Microsoft.Win32;
@@ -79,6 +81,20 @@ namespace IconOverlayHiCryptCryptSection.Tests {
 
             Assert.Null(Registry.LocalMachine.OpenSubKey(KEY_PATH + t.Name));
             Assert.Throws<ArgumentException>(() => IconOverlayBase.Unregister(t));
+        }
+
+        [Fact]
+        public void KeyFileNamesReloadOnAnotherThreadAfterTheFirstThreadEnds() {
+            // Only a network drive reaches the reload, and Mono has none here, so it is called directly.
+            MethodInfo refresh = typeof(AIconOverlayHiCryptCryptSection).Assembly
+                .GetType("IconOverlayHiCryptCryptSection.Utils")
+                .GetMethod("RefreshKFNameList", BindingFlags.NonPublic | BindingFlags.Static);
+            Thread first = new Thread(() => refresh.Invoke(null, null));
+            first.Start();
+            first.Join();
+
+            // A lock the first thread kept would now be abandoned, and this wait would throw.
+            refresh.Invoke(null, null);
         }
     }
 }

@@ -95,6 +95,10 @@ namespace IconOverlayHiCryptCryptSection {
             catch (System.Exception)
             {
             }
+            finally
+            {
+                REFRESH_MUTEX.ReleaseMutex();
+            }
         }
         #endregion
         public static DRIVE_STATE GetNetworkDriveState(string path)
