@@ -40,24 +40,24 @@ namespace IconOverlayHiCryptCryptSection.Tests {
             IShellIconOverlayIdentifier handler = Create(t);
             string folder = Path.GetDirectoryName(typeof(IconOverlayTests).Assembly.Location);
             string expected = Path.Combine(folder.ToLowerInvariant(), icon);
-            // The size is compared with the path's UTF-16 bytes and terminator, which must stay below it.
-            int size = expected.Length * 2 + 2;
-            IntPtr buffer = Marshal.AllocHGlobal(size + 1);
+            // The size counts UTF-16 characters: the path and its terminator must fit.
+            int size = expected.Length + 1;
+            IntPtr buffer = Marshal.AllocHGlobal(size * 2);
             try {
-                for (int i = 0; i <= size; i++) {
+                for (int i = 0; i < size * 2; i++) {
                     Marshal.WriteByte(buffer, i, 0xAA);
                 }
 
-                Assert.Equal(0, handler.GetOverlayInfo(buffer, size + 1, out int index, out uint flags));
+                Assert.Equal(0, handler.GetOverlayInfo(buffer, size, out int index, out uint flags));
                 Assert.Equal(expected, Marshal.PtrToStringUni(buffer));
                 Assert.Equal(0, Marshal.ReadInt16(buffer, expected.Length * 2));
                 Assert.Equal(0, index);
                 Assert.Equal((uint)(IconOverlayBase.HFLAGS.ISIOI_ICONFILE | IconOverlayBase.HFLAGS.ISIOI_ICONINDEX), flags);
                 Assert.True(File.Exists(Path.Combine(folder, icon)));
 
-                // A buffer that is not larger than the path and its terminator stays as it was.
+                // A buffer with no room for the terminator stays as it was.
                 Marshal.WriteByte(buffer, 0, 0xAA);
-                Assert.Equal(0, handler.GetOverlayInfo(buffer, size, out index, out flags));
+                Assert.Equal(0, handler.GetOverlayInfo(buffer, size - 1, out index, out flags));
                 Assert.Equal(0xAA, Marshal.ReadByte(buffer, 0));
 
                 Assert.Equal(0, handler.GetPriority(out int priority));

@@ -86,13 +86,13 @@ namespace IconOverlays {
             // Get the icon location path from a virtual function
             string sPath = this.OverlayIconFilePath;
             Encoding.Unicode.GetByteCount(sPath);
-            // The path is written as UTF-16 bytes. For example, a 20-character path gives 40 bytes
-            // plus 2 for the terminator, and it is copied only when that total is below
-            // iconFileBufferSize. Otherwise the buffer is left untouched.
+            // The path is written as UTF-16 bytes, and iconFileBufferSize counts characters. For
+            // example, a 20-character path gives 40 bytes plus 2 for the terminator, and it is
+            // copied only when those 21 characters fit. Otherwise the buffer is left untouched.
             byte[] pathArray = Encoding.Unicode.GetBytes(sPath);
 
             // Copy in the bytes
-            if ((pathArray.Length + 2) < iconFileBufferSize) {
+            if ((pathArray.Length + 2) / 2 <= iconFileBufferSize) {
                 // Copy the bytes
                 for (int i = 0; i < pathArray.Length; i++) {
                     Marshal.WriteByte(iconFileBuffer, i, pathArray[i]);
