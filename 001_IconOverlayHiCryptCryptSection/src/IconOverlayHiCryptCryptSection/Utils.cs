@@ -183,7 +183,7 @@ namespace IconOverlayHiCryptCryptSection {
                 {
                     // Here the root is probed directly by file name, and the registry names are
                     // not consulted.
-                    if (!IsKFAvailable(System.IO.Path.GetPathRoot(path)) && IsBFAvaiable(System.IO.Path.GetPathRoot(path)))
+                    if (!IsKFAvailable(System.IO.Path.GetPathRoot(path)) && IsBFAvailable(System.IO.Path.GetPathRoot(path)))
                     {
                         return DRIVE_STATE.BrokenHiCrypt_NetworkDrive;
                     }
@@ -230,7 +230,7 @@ namespace IconOverlayHiCryptCryptSection {
             }
         }
 
-        private static bool IsBFAvaiable(string path)
+        private static bool IsBFAvailable(string path)
         {
             SafeFileHandle handle;
             handle = CreateFile(@"\\?\" + path + BF_NAME, FileAccess.Read, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);

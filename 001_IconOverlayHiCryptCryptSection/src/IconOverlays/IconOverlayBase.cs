@@ -62,13 +62,13 @@ namespace IconOverlays {
                 // verify object
                 if (VerifyObject(path)) {
                     // S_OK shows the overlay; S_FALSE leaves the item unmarked.
-                    return (int)(IconOverlayBase.HRESULT.S_OK);
+                    return (int)HRESULT.S_OK;
                 }
-                return (int)IconOverlayBase.HRESULT.S_FALSE;
+                return (int)HRESULT.S_FALSE;
             } catch {
                 // Use E_FAIL to indicate that the item should not be marked with the handler's
                 // icon overlay.
-                return unchecked((int)IconOverlayBase.HRESULT.E_FAIL);
+                return unchecked((int)HRESULT.E_FAIL);
             }
         }
 
@@ -85,7 +85,6 @@ namespace IconOverlays {
             out Int32 iconIndex, out UInt32 flags) {
             // Get the icon location path from a virtual function
             string sPath = this.OverlayIconFilePath;
-            Encoding.Unicode.GetByteCount(sPath);
             // The path is written as UTF-16 bytes, and iconFileBufferSize counts characters. For
             // example, a 20-character path gives 40 bytes plus 2 for the terminator, and it is
             // copied only when those 21 characters fit. Otherwise the buffer is left untouched.
@@ -126,7 +125,7 @@ namespace IconOverlays {
             return (int)HRESULT.S_OK;
         }
 
-        #region Handler registration and unistallation
+        #region Handler registration and uninstallation
 
         /// <summary>
         /// Called when registered, simply registers the GUID in the registry.
