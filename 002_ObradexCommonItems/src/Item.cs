@@ -196,7 +196,7 @@ namespace Obradex.Common.Items
                 uint crcValue = 0xFFFFFFFF;
                 uint crcLength = dataLength;
                 uint[] crcTable = new uint[256];
-                uint polinomial = 0xEDB88320;
+                uint polynomial = 0xEDB88320;
                 uint crc;
 
                 // The 256-entry table is rebuilt on every call.
@@ -210,7 +210,7 @@ namespace Obradex.Common.Items
                             // Masking, halving and masking again is a logical right shift by one
                             // bit.
                             crc = ((crc & 0xFFFFFFFE) / 2) & 0x7FFFFFFF;
-                            crc ^= polinomial;
+                            crc ^= polynomial;
                         }
                         else
                         {
@@ -386,20 +386,20 @@ namespace Obradex.Common.Items
                     else
                     {
                         // Extract the item's string length
-                        uint itemAXLength = BitConverter.ToUInt32(data, (int)dataOffset);
-                        dataOffset += (uint)Marshal.SizeOf(itemAXLength);
+                        uint stringALength = BitConverter.ToUInt32(data, (int)dataOffset);
+                        dataOffset += (uint)Marshal.SizeOf(stringALength);
                         // Check whether the overall remaining space in the buffer is smaller than the actual string to subsequently extract
-                        if (itemAXLength == 0 || itemAXLength > (dataLength - dataOffset))
+                        if (stringALength == 0 || stringALength > (dataLength - dataOffset))
                         {
                             item = null;
                         }
                         else
                         {
                             // Extract the item's value string
-                            string value = new string(Encoding.ASCII.GetChars(data, (int)dataOffset, (int)itemAXLength - 1));
+                            string value = new string(Encoding.ASCII.GetChars(data, (int)dataOffset, (int)stringALength - 1));
                             // The offset advances by the full length, terminator included, after
                             // length - 1 characters were decoded.
-                            dataOffset += itemAXLength;
+                            dataOffset += stringALength;
 
                             item = new ItemStringA(itemName, value);
                         }
@@ -416,18 +416,18 @@ namespace Obradex.Common.Items
                     else
                     {
                         // Extract the item's string length
-                        uint itemWXLength = BitConverter.ToUInt32(data, (int)dataOffset);
-                        dataOffset += (uint)Marshal.SizeOf(itemWXLength);
+                        uint stringWLength = BitConverter.ToUInt32(data, (int)dataOffset);
+                        dataOffset += (uint)Marshal.SizeOf(stringWLength);
                         // Check whether the overall remaining space in the buffer is smaller than the actual string to subsequently extract
-                        if (itemWXLength < 2 || itemWXLength > (dataLength - dataOffset))
+                        if (stringWLength < 2 || stringWLength > (dataLength - dataOffset))
                         {
                             item = null;
                         }
                         else
                         {
                             // Extract the item's value string
-                            string value = new UnicodeEncoding().GetString(data, (int)dataOffset, (int)itemWXLength - 2);
-                            dataOffset += itemWXLength;
+                            string value = new UnicodeEncoding().GetString(data, (int)dataOffset, (int)stringWLength - 2);
+                            dataOffset += stringWLength;
 
                             item = new ItemStringW(itemName, value);
                         }
@@ -445,7 +445,7 @@ namespace Obradex.Common.Items
 
                         // Only the byte value 1 reads as true; 0 and any other value read as
                         // false.
-                        item = new ItemBoolean(itemName, value == 1 ? true : false);
+                        item = new ItemBoolean(itemName, value == 1);
                     }
                     break;
                 // Layout is a 4-byte child count followed by the children back to back, each
@@ -473,7 +473,7 @@ namespace Obradex.Common.Items
                         {
                             // Beginning at the specified offset, extract as much items into the vector as described within the input instruction
                             uint previousOffset = dataOffset;
-                            Item object_ = ExtractFromMemory(data, dataLength, ref dataOffset);
+                            Item childItem = ExtractFromMemory(data, dataLength, ref dataOffset);
 
                             // Stop once no further input could be consumed from the buffer
                             if (dataOffset == previousOffset)
@@ -485,9 +485,9 @@ namespace Obradex.Common.Items
 
                             // A child that consumed bytes but yielded null, such as None or a
                             // truncated value, is skipped and parsing continues.
-                            if (object_ != null)
+                            if (childItem != null)
                             {
-                                vector.Add(object_);
+                                vector.Add(childItem);
                             }
 
                         }
