@@ -157,7 +157,7 @@ namespace Obradex.Common.DiStatus
     public bool IsInformational => IsStatusSeverity(SEVERITY.DI_STATUS_SEVERITY_INFORMATIONAL);
     public bool IsWarning => IsStatusSeverity(SEVERITY.DI_STATUS_SEVERITY_WARNING);
     public bool IsError => IsStatusSeverity(SEVERITY.DI_STATUS_SEVERITY_ERROR);
-    public bool IsCustom => (Value & ((ulong)1 << (DI_STATUS_BIT_SIZE - 3))) == (ulong)((ulong)1 << (DI_STATUS_BIT_SIZE - 3));
+    public bool IsCustom => (Value & ((ulong)1 << (DI_STATUS_BIT_SIZE - 3))) == ((ulong)1 << (DI_STATUS_BIT_SIZE - 3));
 
     public bool HasErrorCode(ErrorCodes errorCode)
     {

@@ -37,7 +37,7 @@ namespace Obradex.Common.DiStatus
       /// <summary>
       /// Prints all 64 bits as 16 hex digits, e.g. 0xC0000000C0000001.
       /// </summary>
-      public string GetFormattedString(Status status) => string.Format(string.Format("0x{0:X16}", status.Value));
+      public string GetFormattedString(Status status) => string.Format("0x{0:X16}", status.Value);
     }
   }
 }
